@@ -99,7 +99,9 @@ namespace RegisterAssemblies
                 return false;
             }
 
-            return CheckClassId((string)classKey.GetValue(null));
+            string classId = (string)classKey.GetValue(null);
+            classKey.Close();
+            return CheckClassId(classId);
         }
 
         private static bool CheckClassId(string classId)
@@ -138,8 +140,7 @@ namespace RegisterAssemblies
             {
                 return;
             }
-            RegistryKey inProcKey = root.OpenSubKey(String.Format("{0}CLSID{1}{2}{3}InprocServer32", 
-                directorySeparatorChar, 
+            RegistryKey inProcKey = root.OpenSubKey(String.Format("CLSID{0}{1}{2}InprocServer32", 
                 directorySeparatorChar, 
                 (string)classKey.GetValue(null), 
                 directorySeparatorChar), false);
@@ -153,7 +154,7 @@ namespace RegisterAssemblies
             {
                 return;
             }
-            codebasePath = codebasePath.Remove(0,8);
+            codebasePath = new Uri(codebasePath).LocalPath;
             string targetFilename = String.Format("CLSID{0}{1}", directorySeparatorChar, (string)classKey.GetValue(null));
 
             // Stale entries are removed only when the registered code file is gone; a registration
