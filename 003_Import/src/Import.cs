@@ -215,7 +215,14 @@ namespace Import
 		
 		public void Initialize()
 		{
-			CheckSecurityPermissions();
+			try
+			{
+				CheckSecurityPermissions();
+			}
+			catch(SecurityException)
+			{
+				SendSecurityErrorToBrowser();
+			}
 		}
 
 		#region Process
@@ -305,6 +312,7 @@ namespace Import
 			}
 			catch(Exception ex)
 			{
+				SendGeneralErrorToBrowser();
 				throw ex;
 			}
 			return boolToReturn;
@@ -445,8 +453,6 @@ namespace Import
 							dStruct.DiscName		= dStruct.DiscName + "...";
 						}
 
-						// 1(type field) + 4(delimters)
-						dStruct.RecordSize			= (short)(dStruct.DiscName.Length + xmlElement.GetAttribute(attrComments).Length + xmlElement.GetAttribute(attrPackDesc).Length + xmlElement.GetAttribute(attrDiscImage).Length + 5);
 						dStruct.DiscType			= GetDiscType(xmlElement.GetAttribute(attrSubsType));
 						dStruct.Comments			= xmlElement.GetAttribute(attrComments);
 
@@ -457,6 +463,9 @@ namespace Import
 							dStruct.Comments		= dStruct.Comments.Remove(1021, (dStruct.Comments.Length -1021));
 							dStruct.Comments		= dStruct.Comments + "...";
 						}
+
+						// 1(type field) + 4(delimters)
+						dStruct.RecordSize			= (short)(dStruct.DiscName.Length + dStruct.Comments.Length + xmlElement.GetAttribute(attrPackDesc).Length + xmlElement.GetAttribute(attrDiscImage).Length + 5);
 
 						dStruct.Group				= xmlElement.GetAttribute(attrPackDesc);
 						dStruct.Image				= xmlElement.GetAttribute(attrDiscImage);
