@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Threading;
 using Microsoft.Win32;
 using Xunit;
 
@@ -16,6 +15,10 @@ namespace Tests
         public void RegistersBothComponentsAndReplacesAStaleRegistration()
         {
             TestRegistry.Use();
+            // Without RegAsm nothing is registered, and it stops with an error.
+            RunDeploymentUtility(Folder, 1);
+            Assert.Null(Registry.ClassesRoot.OpenSubKey("Import.OdtImporter"));
+
             RunDeploymentUtility();
             string exportClassId = AssertRegistered("ExportRecordSetToXml_1_0.RecordSetManager", "ExportRecordSetToXml.dll");
             string importClassId = AssertRegistered("Import.OdtImporter", "OdtImporter.dll");
@@ -42,9 +45,14 @@ namespace Tests
 
         private static void RunDeploymentUtility()
         {
+            RunDeploymentUtility(Windir, 0);
+        }
+
+        private static void RunDeploymentUtility(string windir, int exitCode)
+        {
             ProcessStartInfo start = new ProcessStartInfo("mono", "\"" + Path.Combine(Folder, "DeploymentUtility.exe") + "\" ExportRecordSetToXml_1_0.RecordSetManager Import.OdtImporter");
             start.UseShellExecute = false;
-            start.EnvironmentVariables["windir"] = Windir;
+            start.EnvironmentVariables["windir"] = windir;
             using (Process process = Process.Start(start))
             {
                 bool exited = process.WaitForExit(120000);
@@ -53,21 +61,7 @@ namespace Tests
                     process.Kill();
                 }
                 Assert.True(exited, "DeploymentUtility did not finish");
-                Assert.Equal(0, process.ExitCode);
-            }
-            // DeploymentUtility leaves the RegAsm processes that it started running; let them end.
-            for (int i = 0; i < 600 && Run("pgrep", "-f " + Windir) == 0; i++)
-            {
-                Thread.Sleep(100);
-            }
-        }
-
-        private static int Run(string program, string arguments)
-        {
-            using (Process process = Process.Start(new ProcessStartInfo(program, arguments) { UseShellExecute = false }))
-            {
-                process.WaitForExit();
-                return process.ExitCode;
+                Assert.Equal(exitCode, process.ExitCode);
             }
         }
 

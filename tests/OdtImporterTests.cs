@@ -118,7 +118,8 @@ namespace Tests
         [Theory]
         [InlineData(@"\\server\share", "networkPathNotAllowed")]
         [InlineData("ODT", "invalidPath")]
-        public void ProcessRefusesAFolderWithoutADriveLetterAndRaisesGeneralError(string folder, string message)
+        [InlineData("C:/Windows", "invalidPath")]
+        public void ProcessRefusesAFolderOutsideTheImportPathAndRaisesGeneralError(string folder, string message)
         {
             OdtImporter importer = new OdtImporter();
             int generalErrors = 0;

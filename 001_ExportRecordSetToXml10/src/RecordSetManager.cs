@@ -209,10 +209,9 @@ namespace ExportRecordSetToXml_1_0
                     for (attrIterInt = 0; attrIterInt < childArray.Length; attrIterInt++)
                     {
                         //Write the attribute value to the <element>
-                        if (childArray[attrIterInt].IndexOf("null") != -1)
+                        if (childArray[attrIterInt] == "null")
                         {
-                            // Any field that contains "null" anywhere, not just one equal to it,
-                            // is written as an empty attribute.
+                            // A field that is exactly "null" is written as an empty attribute.
                             childElement.SetAttribute(allAttributes[attrIterInt], "");
                         }
                         else

@@ -19,6 +19,7 @@ namespace RegisterAssemblies
         private static string v1_0 = "v1.0.3705";
         private static string v1_1 = "v1.1.4322";
         private static string v2_0 = "v2.0.50727";
+        private static int installPasses = 10;
 
         [STAThread]
         static void Main(string[] args)
@@ -32,9 +33,17 @@ namespace RegisterAssemblies
             {
                 DeleteRegistryEntry(args[1]);
             }
-            // registration means lazy writing of the registry so keep checking until all are verified....
+            // registration means lazy writing of the registry so keep checking until all are verified,
+            // for installPasses passes at most....
+            int pass = 0;
             while (!IsRegistered(args[0]) || !IsRegistered(args[1]))
             {
+                if (pass++ == installPasses)
+                {
+                    Console.Error.WriteLine("The registration of {0} and {1} was not verified.", args[0], args[1]);
+                    Environment.ExitCode = 1;
+                    return;
+                }
                 Install();
             }
         }
@@ -43,10 +52,9 @@ namespace RegisterAssemblies
         {
             // form the codebase parameters...
             string executingPath = Assembly.GetExecutingAssembly().Location;
-            string targetFilename = "DeploymentUtility.exe";
-            // Strips the separator and the file name from the end, so the exe must be named
-            // DeploymentUtility.exe. For example, C:\Tools\DeploymentUtility.exe becomes C:\Tools.
-            string baseExecutingPath = executingPath.Remove(executingPath.LastIndexOf(directorySeparatorChar), targetFilename.Length + 1 );
+            // Strips the last separator and the file name from the end, whatever the exe is named.
+            // For example, C:\Tools\DeploymentUtility.exe becomes C:\Tools.
+            string baseExecutingPath = executingPath.Remove(executingPath.LastIndexOf(directorySeparatorChar));
 
             string codeBase_ExportPath = String.Format("/codebase \"{0}\"", Path.Combine(baseExecutingPath, "ExportRecordSetToXml.dll"));
             string codeBase_ImporterPath = String.Format("/codebase \"{0}\"", Path.Combine(baseExecutingPath, "OdtImporter.dll"));
@@ -72,9 +80,12 @@ namespace RegisterAssemblies
                 ProcessStartInfo startInfo = new ProcessStartInfo(targetPath, regasmParams);
                 startInfo.CreateNoWindow = true;
                 startInfo.WindowStyle = ProcessWindowStyle.Hidden;
-                // The process is started and left running; nothing waits for it or reads its exit
-                // code.
-                Process.Start(startInfo);
+                // Each run is waited for, so its registration is written before it is checked; its
+                // exit code is not read.
+                using (Process process = Process.Start(startInfo))
+                {
+                    process.WaitForExit();
+                }
             }
         }
         
@@ -119,6 +130,7 @@ namespace RegisterAssemblies
             }
 
             string[] names = CLSID.GetSubKeyNames();
+            CLSID.Close();
             for (int i = 0; i < names.Length; i++)
             {
                 // This is an exact, case-sensitive match, so the class id must match the subkey
@@ -150,12 +162,14 @@ namespace RegisterAssemblies
             }
 
             string codebasePath = (string)inProcKey.GetValue("CodeBase");
+            inProcKey.Close();
             if (codebasePath == null)
             {
                 return;
             }
             codebasePath = new Uri(codebasePath).LocalPath;
             string targetFilename = String.Format("CLSID{0}{1}", directorySeparatorChar, (string)classKey.GetValue(null));
+            classKey.Close();
 
             // Stale entries are removed only when the registered code file is gone; a registration
             // whose file still exists is left as it is.

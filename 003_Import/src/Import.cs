@@ -252,6 +252,11 @@ namespace Import
 				{
 					throw new FolderPathException("invalidPath");
 				}
+				else if(!IsInsideFolder(Read(importSubKey), Path.Combine(odtFolderPath, importFileName)))
+				{
+					// The ODT files are written only inside the import folder that OpdiTracker names in the registry.
+					throw new FolderPathException("invalidPath");
+				}
 				else
 				{
 					DirectoryInfo di = new DirectoryInfo(odtFolderPath);
@@ -337,6 +342,7 @@ namespace Import
 					this.errorMessage = "opdiTrackerNotFound";
 					return false;
 				}
+				sk1.Close();
 				return true;
 			}
 			catch(Exception ex)
@@ -413,6 +419,7 @@ namespace Import
 					binWriter.Write(recDelimiter);
 
 					XmlNodeList nodeList = doc.GetElementsByTagName(elementName);
+					images.Clear();
 
 					// Write the Number of records in the file to the Disc.Odt file as an int
 					binWriter.Write(nodeList.Count);	// Number of records
@@ -482,7 +489,7 @@ namespace Import
 						binWriter.Write(dStruct.Image.ToCharArray(), 0, dStruct.Image.Length);
 						binWriter.Write(recDelimiter);
 
-						if(!images.Contains(dStruct.Image.ToLower()))
+						if(dStruct.Image.Length > 0 && !images.Contains(dStruct.Image.ToLower()))
 						{
 							images.Add(dStruct.Image.ToLower());
 						}
@@ -579,6 +586,7 @@ namespace Import
 			try
 			{
 				string sValue=(string)sk1.GetValue(KeyName.ToUpper());
+				sk1.Close();
 				CodeAccessPermission.RevertAssert();
 				return sValue;
 			}
@@ -651,9 +659,9 @@ namespace Import
 
 		private bool CopyImageFiles(ArrayList images)
 		{
+			WebClient wc = new WebClient();
 			try
 			{
-				WebClient wc = new WebClient();
 				IEnumerator enumImage;
 
 				#region Permission Request : FileIOPermission
@@ -679,6 +687,7 @@ namespace Import
 			}
 			finally
 			{
+				wc.Dispose();
 				CodeAccessPermission.RevertAssert();
 			}
 		}
