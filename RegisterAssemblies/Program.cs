@@ -7,7 +7,7 @@ using Microsoft.Win32;
 
 namespace RegisterAssemblies
 {
-    class Primary
+    class Program
     {
         private static char directorySeparatorChar = Path.DirectorySeparatorChar;
         private static string regasmFilename = "RegAsm.exe";
