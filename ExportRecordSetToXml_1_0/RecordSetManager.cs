@@ -59,11 +59,9 @@ namespace ExportRecordSetToXml_1_0
                     //Assert it
                     perm.Assert();
 
-                    XmlDocument recordSetXml = new XmlDocument();
-                   
                     // The document is fully built before the old file is removed, so a conversion
                     // error leaves any existing file in place.
-                    recordSetXml = ConvertRecordSetStringToXml(recordSetString);
+                    XmlDocument recordSetXml = ConvertRecordSetStringToXml(recordSetString);
 
                     //If the file exists, delete it
                     File.Delete(String.Format("{0}{1}{2}", Path.GetTempPath(),

@@ -242,8 +242,6 @@ namespace Import
 				doc.XmlResolver = null;
 				doc.LoadXml(xmlDoc);
 
-				char directorySeparatorChar = System.IO.Path.DirectorySeparatorChar;
-				
 				if((odtFolderPath.TrimStart(' ').Substring(0,2)) == "\\\\" || (odtFolderPath.TrimStart(' ').Substring(0,2)) == string.Format("{0}{1}{2}{3}", directorySeparatorChar, directorySeparatorChar, directorySeparatorChar, directorySeparatorChar))
 				{
 					throw new FolderPathException("networkPathNotAllowed");
@@ -266,7 +264,7 @@ namespace Import
 					}
 				}
 				// Add the separators at the end, if they are not there already.
-				string path = string.Format("{0}{1}", directorySeparatorChar.ToString(), directorySeparatorChar.ToString());
+				string path = string.Format("{0}{1}", directorySeparatorChar, directorySeparatorChar);
 				if(!odtFolderPath.EndsWith(path))
 				{	
 					this.odtFolderPath = string.Format("{0}{1}", odtFolderPath, path).ToUpper();
@@ -636,7 +634,7 @@ namespace Import
 					if(images.Contains(item.Name.ToLower()))
 					{
 						string filepath = destdir + item.Name;
-						if(File.Exists(filepath) == true)
+						if(File.Exists(filepath))
 						{
 							File.SetAttributes(filepath, FileAttributes.Normal);
 							File.Delete(filepath);
@@ -644,7 +642,6 @@ namespace Import
 						item.CopyTo(filepath, true);
 					}
 				}
-				files = null;
 				return true;
 			}
 			catch(Exception ex)
@@ -713,7 +710,7 @@ namespace Import
 
 			set 
 			{
-				odtFolderPath = value		;
+				odtFolderPath = value;
 			}
 		}
 
